@@ -115,15 +115,18 @@ namespace Everlit.Tests
         public void CharcoalKiln_GivenOnePieceOfWoodWheneverItsQueueIsEmpty()
         {
             using var server = new Server("[Fires]\nCharcoalKiln = true\n");
-            string round = server.Run("build charcoal_kiln 1 1 7\nbuild charcoal_kiln 2 2 7\nwait 61\nshow");
-            Assert.Contains("Everlit: 2 fires kept lit (2 charcoal kiln); 2 newly lit, 0 put back to normal, "
-                + "2 charcoal kilns given a piece of wood", round);
-            Assert.Contains($"{Lit} item0=\"Wood\" queued=1", Server.Line(round, "7:1"));
+            // The saved world's kiln was kept lit before the restart and has since run empty.
+            string round = server.Run("add charcoal_kiln 3 3 7\nset 1:1 everlit 1\n"
+                + "build charcoal_kiln 1 1 7\nbuild charcoal_kiln 2 2 7\nwait 61\nshow");
+            Assert.Contains("Everlit: 3 fires kept lit (3 charcoal kiln); 2 newly lit, 0 put back to normal, "
+                + "3 charcoal kilns given a piece of wood", round);
+            Assert.Contains($"{Lit} item0=\"Wood\" queued=1", Server.Line(round, "7:2"));
+            Assert.Contains($"{Lit} item0=\"Wood\" queued=1", Server.Line(round, "1:1"));
 
             // One emptied, the other still holding three.
-            string shown = server.Run("set 7:1 queued 0\nset 7:2 queued 3\nwait 1\nshow");
-            Assert.Contains("queued=1", Server.Line(shown, "7:1"));
-            Assert.Contains("queued=3", Server.Line(shown, "7:2"));
+            string shown = server.Run("set 7:2 queued 0\nset 7:3 queued 3\nwait 1\nshow");
+            Assert.Contains("queued=1", Server.Line(shown, "7:2"));
+            Assert.Contains("queued=3", Server.Line(shown, "7:3"));
             Assert.Contains("Everlit: last 10 min: 0 fires lit as they were built, 1 pieces of wood put in charcoal kilns",
                 server.Run("wait 540"));
         }
