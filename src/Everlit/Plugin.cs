@@ -109,26 +109,26 @@ namespace Everlit
 
             // BepInEx clamps out-of-range values into these ranges, so an entry of 0 becomes 1 and
             // 900 becomes 500.
-            AcceptableValueRange<int> oreCoal = new AcceptableValueRange<int>(1, 100);
-            AcceptableValueRange<int> iceFuel = new AcceptableValueRange<int>(1, 500);
+            AcceptableValueRange<int> oreRange = new AcceptableValueRange<int>(1, 100);
+            AcceptableValueRange<int> fuelRange = new AcceptableValueRange<int>(1, 500);
             CharcoalKilnMaxWood = Config.Bind("Capacity", "CharcoalKilnMaxWood", 25,
                 new ConfigDescription("How much wood a charcoal kiln takes (the game's own and the "
-                + "default: 25)", oreCoal));
+                + "default: 25)", oreRange));
             FrostKilnMaxIce = Config.Bind("Capacity", "FrostKilnMaxIce", 25,
                 new ConfigDescription("How much ice a frost kiln takes (the game's own and the "
-                + "default: 25). Has no effect while FrostKiln is on: it then takes none", iceFuel));
+                + "default: 25). Has no effect while FrostKiln is on: it then takes none", fuelRange));
             SmelterMaxOre = Config.Bind("Capacity", "SmelterMaxOre", 10,
                 new ConfigDescription("How much ore a smelter takes (the game's own and the "
-                + "default: 10)", oreCoal));
+                + "default: 10)", oreRange));
             SmelterMaxCoal = Config.Bind("Capacity", "SmelterMaxCoal", 20,
                 new ConfigDescription("How much coal a smelter takes (the game's own and the "
-                + "default: 20). Has no effect while Smelters is on: it then takes none", iceFuel));
+                + "default: 20). Has no effect while Smelters is on: it then takes none", fuelRange));
             BlastFurnaceMaxOre = Config.Bind("Capacity", "BlastFurnaceMaxOre", 10,
                 new ConfigDescription("How much ore a blast furnace takes (the game's own and the "
-                + "default: 10)", oreCoal));
+                + "default: 10)", oreRange));
             BlastFurnaceMaxCoal = Config.Bind("Capacity", "BlastFurnaceMaxCoal", 20,
                 new ConfigDescription("How much coal a blast furnace takes (the game's own and the "
-                + "default: 20). Has no effect while BlastFurnaces is on: it then takes none", iceFuel));
+                + "default: 20). Has no effect while BlastFurnaces is on: it then takes none", fuelRange));
 
             HoverInfo = Config.Bind("Lit fires", "HoverInfo", true,
                 "Lit fires show the game's usual text when a player looks at them: their name with "
