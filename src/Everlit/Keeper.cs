@@ -363,15 +363,15 @@ namespace Everlit
       bool capped = caps.ContainsKey(prefab);
       // Acting needs a reason (lit or capped), a player-built piece unless PlayerBuiltOnly is off,
       // and, with WardedOnly, a switched-on ward around it.
-      bool acted = (want || capped) && (built || !Plugin.PlayerBuiltOnly.Value) && (!warded || InWard(zdo.GetPosition()));
-      bool fuelSwitched = want && acted;
+      bool allowed = (want || capped) && (built || !Plugin.PlayerBuiltOnly.Value) && (!warded || InWard(zdo.GetPosition()));
+      bool fuelSwitched = want && allowed;
       bool marked = zdo.GetInt(Mark, 0) == 1;
 
-      bool acting = type.Via == Via.Queue ? Kiln(zdo, type, want && acted, marked, live)
-                                          : Fuel(zdo, type, want && acted, marked, built, live);
+      bool acting = type.Via == Via.Queue ? Kiln(zdo, type, want && allowed, marked, live)
+                                          : Fuel(zdo, type, want && allowed, marked, built, live);
       // This runs even when the station is uncapped. A cap of (0, 0) hands the normal limits back
       // to a station that was capped before.
-      if (type.NormalOre > 0 || type.NormalFuel > 0) acting |= Capacity(zdo, type, capped && acted ? caps[prefab] : (0, 0), fuelSwitched);
+      if (type.NormalOre > 0 || type.NormalFuel > 0) acting |= Capacity(zdo, type, capped && allowed ? caps[prefab] : (0, 0), fuelSwitched);
       return acting;
     }
 
