@@ -695,18 +695,18 @@ namespace Everlit
 
         // The collections Look and IsLit run across.
         var probe = new ZDOID(1L, 1u);
-        var hs = new HashSet<ZDOID> { probe };
-        hs.Contains(probe);
-        hs.Remove(probe);
-        var d = new Dictionary<ZDOID, float> { [probe] = 1f };
-        d.TryGetValue(probe, out _);
-        d.Remove(probe);
-        var ek = new Dictionary<Kind, int>();
-        ek[Kind.Torch] = 1;
-        ek.TryGetValue(Kind.Torch, out _);
-        var lz = new List<ZDOID>();
-        lz.Add(probe);
-        lz.AddRange(hs);
+        var set = new HashSet<ZDOID> { probe };
+        set.Contains(probe);
+        set.Remove(probe);
+        var map = new Dictionary<ZDOID, float> { [probe] = 1f };
+        map.TryGetValue(probe, out _);
+        map.Remove(probe);
+        var kinds = new Dictionary<Kind, int>();
+        kinds[Kind.Torch] = 1;
+        kinds.TryGetValue(Kind.Torch, out _);
+        var list = new List<ZDOID>();
+        list.Add(probe);
+        list.AddRange(set);
         Look(null, false);
       }
       catch { }
