@@ -258,7 +258,7 @@ namespace Everlit
       ZLog.Log($"Everlit: {types.Count} kinds of fire and furnace: " +
                string.Join(", ", types.Values.OrderBy(t => t.Kind).Select(t => $"{t.Name} ({t.Kind})")) +
                $"; {wardTypes.Count} kinds of ward");
-      var warm = System.Diagnostics.Stopwatch.StartNew();
+      var warm = Stopwatch.StartNew();
       Warm();
       ZLog.Log($"Everlit: ready in {warm.Elapsed.TotalMilliseconds:F1} ms; " +
                "the world walk starts in a minute");
@@ -624,8 +624,7 @@ namespace Everlit
 
       bool done = wholeWorld ? sector >= ZDOMan.instance.m_objectsBySector.Length
                              : index >= roundList.Count;
-      var spent = clock.Elapsed;
-      double ms = spent.TotalMilliseconds;
+      double ms = clock.Elapsed.TotalMilliseconds;
       roundMs += ms; roundFrames++;
       if (ms > slowestMs) { slowestMs = ms; slowestFrame = roundFrames; slowestGc = GC.CollectionCount(0) != gcs; }
       if (!done) return;
