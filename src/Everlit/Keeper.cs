@@ -484,7 +484,8 @@ namespace Everlit
         }
         rKinds[type.Kind] = rKinds.TryGetValue(type.Kind, out int n) ? n + 1 : 1;
         // A kiln marked before is kept lit, fed or not, so the kinds add up to the count.
-        if (acting) Win(zdo); if (marked) rKept++;
+        if (acting) Win(zdo);
+        if (marked) rKept++;
         return acting;
       }
       if (!marked) return false;
